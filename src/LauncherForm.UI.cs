@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace WelsaTo
+{
+    internal sealed partial class LauncherForm
+    {
+    }
+}
