@@ -10,7 +10,7 @@ namespace WelsaTo
 {
     internal sealed partial class LauncherForm
     {
-        private static readonly string VersionXmlUrl = "http://203.0.113.10/client/version.xml";
+        private static readonly string VersionXmlUrl = LauncherUtils.ServerUrl + "/client/version.xml";
 
         private void SetProgress(double pct, string status, string detail)
         {
@@ -439,7 +439,7 @@ namespace WelsaTo
         {
             try
             {
-                Process.Start(new ProcessStartInfo { FileName = "http://203.0.113.10/", UseShellExecute = true });
+                Process.Start(new ProcessStartInfo { FileName = LauncherUtils.ServerUrl + "/", UseShellExecute = true });
             }
             catch { }
         }
@@ -448,7 +448,7 @@ namespace WelsaTo
         {
             try
             {
-                string url = "http://203.0.113.10/";
+                string url = LauncherUtils.ServerUrl + "/";
                 if (_activePacks != null && _activePacks.Length > 0)
                 {
                     int idx = Math.Max(0, Math.Min(_packIndex, _activePacks.Length - 1));

@@ -81,7 +81,7 @@ namespace WelsaTo
             new PackPromo
             {
                 Title = "VANGUARD STARTER", Subtitle = "PACK INICIANTE",
-                CoinsLine = "350 Talnenor Coins", BonusLine = "Kit Essencial de Abertura", PriceText = "R$ 50,00", BuyUrl = "http://203.0.113.10/?points",
+                CoinsLine = "350 Talnenor Coins", BonusLine = "Kit Essencial de Abertura", PriceText = "R$ 50,00", BuyUrl = LauncherUtils.ServerUrl + "/?points",
                 AccentColor = Color.FromArgb(110, 231, 183), BgTop = Color.FromArgb(236, 14, 34, 32), BgBottom = Color.FromArgb(242, 10, 18, 26),
                 LeftItems = new[] { "7 Dias de VIP", "1x Mystery Bag", "1x Roulette Token", "1x Bless Scroll" },
                 RightItems = new[] { "1x Exercise Box (3.6k)", "1x Stamina Ext (1h)", "1x Prey Card (5x)", "1x Rotworm Stew" }
@@ -89,7 +89,7 @@ namespace WelsaTo
             new PackPromo
             {
                 Title = "CRIMSON WARDEN", Subtitle = "PACK GUERREIRO",
-                CoinsLine = "750 Talnenor Coins", BonusLine = "Progressao Acelerada", PriceText = "R$ 100,00", BuyUrl = "http://203.0.113.10/?points",
+                CoinsLine = "750 Talnenor Coins", BonusLine = "Progressao Acelerada", PriceText = "R$ 100,00", BuyUrl = LauncherUtils.ServerUrl + "/?points",
                 AccentColor = Color.FromArgb(252, 165, 165), BgTop = Color.FromArgb(236, 44, 16, 24), BgBottom = Color.FromArgb(242, 16, 12, 22),
                 LeftItems = new[] { "15 Dias de VIP", "3x Mystery Bag", "3x Roulette Token", "2x Bless Scroll" },
                 RightItems = new[] { "2x Exercise Box (7.2k)", "2x Double Bounty", "1x Prey Card (10x)", "1x Stamina Ext (1h)" }
@@ -97,7 +97,7 @@ namespace WelsaTo
             new PackPromo
             {
                 Title = "FROSTFORGE NOBLE", Subtitle = "PACK NOBRE",
-                CoinsLine = "1.100 Talnenor Coins", BonusLine = "Outfit: Frostforge", PriceText = "R$ 150,00", BuyUrl = "http://203.0.113.10/?points",
+                CoinsLine = "1.100 Talnenor Coins", BonusLine = "Outfit: Frostforge", PriceText = "R$ 150,00", BuyUrl = LauncherUtils.ServerUrl + "/?points",
                 AccentColor = Color.FromArgb(147, 197, 253), BgTop = Color.FromArgb(236, 18, 32, 58), BgBottom = Color.FromArgb(242, 11, 16, 30),
                 LeftItems = new[] { "30 Dias VIP + 1 Loyalty", "4x Mystery Bag", "4x Roulette Token", "2x Bless Scroll", "2x Double Bounty" },
                 RightItems = new[] { "2x Exercise Box (14.4k)", "2x Stamina Ext (1h)", "1x Prey Card (15x)", "1x Strike Enhancement", "1x Blessed Steak" }
@@ -105,7 +105,7 @@ namespace WelsaTo
             new PackPromo
             {
                 Title = "SPECTRAL CHAMPION", Subtitle = "P A C K",
-                CoinsLine = "1.800 Talnenor Coins", BonusLine = "Outfit: Spectral Flame", PriceText = "R$ 250,00", BuyUrl = "http://203.0.113.10/?points",
+                CoinsLine = "1.800 Talnenor Coins", BonusLine = "Outfit: Spectral Flame", PriceText = "R$ 250,00", BuyUrl = LauncherUtils.ServerUrl + "/?points",
                 AccentColor = Color.FromArgb(76, 209, 232), BgTop = Color.FromArgb(238, 22, 30, 68), BgBottom = Color.FromArgb(244, 14, 18, 42),
                 LeftItems = new[] { "30d VIP + 1x Loyalty", "7x Mystery Bag", "7x Roulette Token", "2x Bless Scroll", "3x Exercise Box (14.4k)", "3x Double Bounty", "2x Stamina Ext (1h)" },
                 RightItems = new[] { "1x Prey Card (20x)", "1x Infinity Food", "1x Blessed Steak", "1x Rotworm Stew", "2x Tropical Terrorbird", "1x Bestiary Betterment", "1x Strike Enhancement" }
@@ -113,7 +113,7 @@ namespace WelsaTo
             new PackPromo
             {
                 Title = "JESTER'S HARVEST", Subtitle = "P A C K",
-                CoinsLine = "3.600 Talnenor Coins", BonusLine = "Dark Jester + Pumpkin Dummy", PriceText = "R$ 500,00", BuyUrl = "http://203.0.113.10/?points",
+                CoinsLine = "3.600 Talnenor Coins", BonusLine = "Dark Jester + Pumpkin Dummy", PriceText = "R$ 500,00", BuyUrl = LauncherUtils.ServerUrl + "/?points",
                 AccentColor = Color.FromArgb(217, 249, 107), BgTop = Color.FromArgb(238, 46, 20, 56), BgBottom = Color.FromArgb(244, 22, 12, 32),
                 LeftItems = new[] { "30d VIP + 1x Loyalty", "15x Mystery Bag", "15x Roulette Token", "5x Bless Scroll", "6x Double Bounty", "4x Stamina Ext (1h)", "2x Prey Card (20x)", "2x Exercise Box (64k)" },
                 RightItems = new[] { "1x Infinity Food", "1x Jester Doll", "1x Bestiary Betterment", "1x Charm Upgrade", "1x Strike Enhancement", "2x Strawberry Cupcake", "2x Blueberry Cupcake", "4x Tropical Terrorbird" }
@@ -842,7 +842,7 @@ namespace WelsaTo
 
         private void FetchLauncherConfigSync()
         {
-            System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://203.0.113.10/client/launcher_config.php");
+            System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(LauncherUtils.ServerUrl + "/client/launcher_config.php");
             req.UserAgent = "WelmeDorLauncher/3.2";
             req.Timeout = 8000;
             req.ReadWriteTimeout = 8000;
@@ -952,7 +952,7 @@ namespace WelsaTo
                             CoinsLine = GetStr(pd, "coinsLine", ""),
                             BonusLine = GetStr(pd, "bonusLine", ""),
                             PriceText = GetStr(pd, "priceText", ""),
-                            BuyUrl = GetStr(pd, "buyUrl", "http://203.0.113.10/"),
+                            BuyUrl = GetStr(pd, "buyUrl", LauncherUtils.ServerUrl + "/"),
                             AccentColor = ParseHexColor(GetStr(pd, "accentColor", "#4CD1E8"), Color.FromArgb(76, 209, 232), 255),
                             BgTop = ParseHexColor(GetStr(pd, "bgTop", "#161E44"), Color.FromArgb(238, 22, 30, 68), 238),
                             BgBottom = ParseHexColor(GetStr(pd, "bgBottom", "#0E122A"), Color.FromArgb(244, 14, 18, 42), 244),

@@ -29,7 +29,8 @@ namespace WelsaTo
                 // with no value falls through to the normal UI.
                 if (string.Equals(args[i], "--self-test", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
                 {
-                    AttachConsole(-1);
+                    // kernel32 is missing under Mono, where the console is already attached.
+                    try { AttachConsole(-1); } catch { }
                     string dir = args[i + 1];
                     return SelfTestRunner.Run(dir);
                 }

@@ -63,7 +63,7 @@ namespace WelsaTo
                 {
                     // Uses a fixed 8-second timeout. An unreachable server throws, which fails the
                     // whole self-test.
-                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://203.0.113.10/client/launcher_config.php");
+                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create(LauncherUtils.ServerUrl + "/client/launcher_config.php");
                     req.UserAgent = "WelmeDorLauncher/3.2"; req.Timeout = 8000;
                     using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                     using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
