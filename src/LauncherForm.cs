@@ -145,7 +145,7 @@ namespace WelsaTo
         public LauncherForm()
         {
             _baseDir = LauncherUtils.GetDefaultBaseDir();
-            _selectedKey = LauncherUtils.LoadPreferredClient(_baseDir) ?? "otc";
+            _selectedKey = LauncherUtils.LoadPreferredClient(_baseDir);
             if (_selectedKey != null)
             {
                 _manager = new UpdateManager(Profiles.ByKey(_selectedKey), _baseDir, null);

@@ -38,10 +38,10 @@ namespace WelsaTo
                 {
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
-                    // Default preview index is 3. An unparsable third argument makes TryParse set
-                    // it to 0, not 3.
+                    // Default preview index is 3, kept when the third argument does not parse.
                     int pIdx = 3;
-                    if (i + 2 < args.Length) int.TryParse(args[i + 2], out pIdx);
+                    int parsedIdx;
+                    if (i + 2 < args.Length && int.TryParse(args[i + 2], out parsedIdx)) pIdx = parsedIdx;
                     using (LauncherForm f = new LauncherForm())
                     {
                         f.RenderPreviewTo(args[i + 1], pIdx);

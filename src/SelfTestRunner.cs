@@ -72,9 +72,8 @@ namespace WelsaTo
                         JavaScriptSerializer js = new JavaScriptSerializer();
                         Dictionary<string, object> c = js.DeserializeObject(body) as Dictionary<string, object>;
                         Assert(c != null && c.ContainsKey("packs"), "LauncherConfigUrl missing packs");
-                        // The key "backgroundHash" is not checked first. If it is absent, the
-                        // indexer throws and the run fails.
-                        say("[SELF-TEST] VPS launcher_config.php OK -> hash=" + Convert.ToString(c["backgroundHash"]));
+                        // "backgroundHash" is optional, as in the launcher; an absent one logs empty.
+                        say("[SELF-TEST] VPS launcher_config.php OK -> hash=" + (c.ContainsKey("backgroundHash") ? Convert.ToString(c["backgroundHash"]) : ""));
                     }
                 }
 
