@@ -65,7 +65,6 @@ namespace WelsaTo
 
         public static void SavePreferredClient(string dir, string clientKey)
         {
-            Directory.CreateDirectory(dir);
             AtomicWriteAllText(Path.Combine(dir, PreferredClientFile), clientKey);
         }
 
@@ -92,9 +91,11 @@ namespace WelsaTo
 
         /// <summary>
         /// Writes to a temp file beside the target first, so a crash never leaves half a file.
+        /// Creates the folder when it is missing.
         /// </summary>
         public static void AtomicWriteAllText(string path, string text)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             string tmp = path + ".tmp";
             File.WriteAllText(tmp, text);
             if (File.Exists(path)) File.Delete(path);
