@@ -20,12 +20,18 @@ namespace WelsaTo.Tests
         public DateTime LastModified = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         public readonly string Url;
 
-        public PackageServer()
+        public static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        public PackageServer()
+        {
+            int port = FreePort();
             Url = "http://127.0.0.1:" + port + "/client/package.zip";
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             _listener.Start();

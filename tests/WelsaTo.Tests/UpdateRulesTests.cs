@@ -8,6 +8,7 @@ namespace WelsaTo.Tests
     /// <summary>
     /// The install rules that the self-test does not reach, against a loopback package server.
     /// </summary>
+    [Collection("launcher")]
     public class UpdateRulesTests : IDisposable
     {
         private readonly string _baseDir = Path.Combine(Path.GetTempPath(), "welsato_rules_" + Guid.NewGuid().ToString("N"));
