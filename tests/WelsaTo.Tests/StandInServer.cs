@@ -27,8 +27,8 @@ namespace WelsaTo.Tests
 
         public StandInServer()
         {
-            _repo = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(_repo, "stubs", "start-server.sh"))) _repo = Path.GetDirectoryName(_repo.TrimEnd('/'));
+            _repo = typeof(StandInServer).Assembly.Location;
+            while (!File.Exists(Path.Combine(_repo, "stubs", "start-server.sh"))) _repo = Path.GetDirectoryName(_repo);
             Url = "http://127.0.0.1:" + _port;
             Environment.SetEnvironmentVariable("WELMEDOR_SERVER", Url);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
@@ -43,7 +43,12 @@ namespace WelsaTo.Tests
 
         public void Start()
         {
-            _server = Process.Start(new ProcessStartInfo("bash", Path.Combine(_repo, "stubs", "start-server.sh") + " " + _port) { UseShellExecute = false });
+            _server = Process.Start(new ProcessStartInfo("bash", Path.Combine(_repo, "stubs", "start-server.sh") + " " + _port)
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true
+            });
+            _server.BeginErrorReadLine();
             for (int i = 0; ; i++)
             {
                 try
