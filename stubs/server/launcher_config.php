@@ -27,7 +27,10 @@
       "leftItems": ["3 Dias de VIP"], "rightItems": ["2x Mystery Bag"] },
     { "title": "PACK OURO", "subtitle": "TESTE", "coinsLine": "400 Coins", "bonusLine": "Bônus de teste",
       "priceText": "R$ 40,00", "buyUrl": "not-a-link", "accentColor": "#FACC15",
-      "leftItems": ["7 Dias de VIP"], "rightItems": ["4x Mystery Bag"] }
+      "leftItems": ["7 Dias de VIP"], "rightItems": ["4x Mystery Bag"] },
+    { "title": "PACK DIAMANTE", "subtitle": "TESTE", "coinsLine": "800 Coins", "bonusLine": "Bônus de teste",
+      "priceText": "R$ 80,00", "buyUrl": "@SERVER@/?pack=diamante", "accentColor": "#22D3EE",
+      "leftItems": ["30 Dias de VIP"], "rightItems": ["8x Mystery Bag"] }
   ],
   "backgroundUrl": "@SERVER@/client/launcher_bg.jpg",
   "backgroundHash": "stub-bg-1"

@@ -64,6 +64,19 @@ namespace WelsaTo.Tests
             Assert.False(Directory.Exists(dir));
             Assert.Contains("ALL CHECKS PASSED", File.ReadAllText(Path.Combine(Path.GetTempPath(), "welvotro_launcher_selftest.log")));
 
+            // "backgroundHash" is optional in the server's config.
+            string config = Path.Combine(_server.Www, "client", "launcher_config.php");
+            string json = File.ReadAllText(config);
+            File.WriteAllText(config, json.Replace("\"backgroundHash\"", "\"unused\""));
+            try
+            {
+                Assert.Equal(0, Program.Main(new[] { "--self-test", dir }));
+            }
+            finally
+            {
+                File.WriteAllText(config, json);
+            }
+
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" --self-test \"" + dir + "\"")
             {
                 UseShellExecute = false,
@@ -85,9 +98,12 @@ namespace WelsaTo.Tests
         {
             string png = Path.Combine(_baseDir, "preview.png");
             Assert.Equal(0, Program.Main(new[] { "--render-preview", png, "x" }));
-            using (Image img = Image.FromFile(png))
+            using (Bitmap img = new Bitmap(png))
             {
                 Assert.Equal(new Size(860, 484), img.Size);
+                // The strip's dots: the fourth (index 3) is lit in its pack's colour, the first is grey.
+                Assert.Equal(Color.FromArgb(34, 211, 238), img.GetPixel(698 + 3 * 14, 309));
+                Assert.Equal(Color.FromArgb(71, 85, 105), img.GetPixel(698, 309));
             }
             Assert.Equal(File.ReadAllText(Path.Combine(_server.Www, "client", "launcher_config.php")),
                 File.ReadAllText(Path.Combine(_baseDir, "launcher_remote.json")));
@@ -102,7 +118,7 @@ namespace WelsaTo.Tests
             Assert.True(File.Exists(Path.Combine(_baseDir, "launcher_bg.jpg")));
             Assert.Equal("RUSH DE VERÃO", Ui.Get<string>(_form, "_rushTitle"));
             Assert.Equal(new DateTime(2027, 3, 1, 21, 0, 0), Ui.Get<DateTime>(_form, "_openingUtc"));
-            Assert.Equal(3, Ui.Get<Array>(_form, "_activePacks").Length);
+            Assert.Equal(4, Ui.Get<Array>(_form, "_activePacks").Length);
         }
 
         [Fact]
@@ -201,14 +217,14 @@ namespace WelsaTo.Tests
         public void Job10_PacksStepMinimizeAndTurnByThemselves()
         {
             OpenInstalled("otc");
-            Ui.PumpUntil(() => Ui.Get<Array>(_form, "_activePacks").Length == 3);
+            Ui.PumpUntil(() => Ui.Get<Array>(_form, "_activePacks").Length == 4);
             Func<int> index = () => Ui.Get<int>(_form, "_packIndex");
             int start = index();
             Ui.Click(_form, ">");
-            Assert.Equal((start + 1) % 3, index());
+            Assert.Equal((start + 1) % 4, index());
             Ui.Click(_form, "<");
             Ui.Click(_form, "<");
-            Assert.Equal((start + 2) % 3, index());
+            Assert.Equal((start + 3) % 4, index());
 
             Ui.Click(_form, "-");
             Assert.True(Ui.Get<bool>(_form, "_packMinimized"));
@@ -217,8 +233,8 @@ namespace WelsaTo.Tests
             Assert.True(Ui.Find<Button>(_form, ">").Visible);
 
             Ui.Pump(6);
-            Assert.Equal((start + 2) % 3, index());
-            Ui.PumpUntil(() => index() != (start + 2) % 3, 5);
+            Assert.Equal((start + 3) % 4, index());
+            Ui.PumpUntil(() => index() != (start + 3) % 4, 5);
             Assert.Equal(start, index());
         }
 
@@ -246,7 +262,7 @@ namespace WelsaTo.Tests
                 Open();
                 WaitReady();
                 Assert.StartsWith("Modo offline (ITC 15.25 encontrado)", Status);
-                Assert.Equal(3, Ui.Get<Array>(_form, "_activePacks").Length);
+                Assert.Equal(4, Ui.Get<Array>(_form, "_activePacks").Length);
                 Assert.Contains("FetchRemoteMetadata failed", File.ReadAllText(Path.Combine(_baseDir, "launcher.log")));
 
                 File.Delete(mgr.GetExecutablePath());
