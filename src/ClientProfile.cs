@@ -58,14 +58,4 @@ namespace WelsaTo
             return null;
         }
     }
-
-    /// <summary>
-    /// What the server says of a package in answer to a HEAD request.
-    /// </summary>
-    internal sealed class RemoteMetadata
-    {
-        public string ETag;
-        public string LastModified;
-        public long ContentLength;
-    }
 }
