@@ -1181,6 +1181,10 @@ namespace WelsaTo
             dlg.Controls.Add(okBtn);
 
             dlg.ShowDialog(this);
+            dlg.Dispose();
+            head.Font.Dispose();
+            box.Font.Dispose();
+            okBtn.Font.Dispose();
         }
     }
 }
