@@ -301,7 +301,7 @@ namespace WelsaTo
             {
                 UiInvoke(() =>
                 {
-                    DialogResult dr = System.Windows.Forms.MessageBox.Show(this,
+                    DialogResult dr = MessageBox.Show(this,
                         "Uma atualização para " + label + " foi encontrada, mas o cliente está aberto.\n\nDeseja fechar o " + label + " agora para aplicar a atualização completa?",
                         "WelmeDor Launcher",
                         MessageBoxButtons.YesNo,
@@ -403,7 +403,7 @@ namespace WelsaTo
         private void OnForceReinstall()
         {
             if (_isBusy || _manager == null) return;
-            DialogResult result = System.Windows.Forms.MessageBox.Show(this,
+            DialogResult result = MessageBox.Show(this,
                 "Isso vai baixar o pacote completo do " + _manager.Profile.Label + " e substituir toda a pasta dele (suas configurações, hotkeys e minimapa em %APPDATA% não serão apagados).\n\nDeseja continuar?",
                 "WelmeDor Launcher",
                 MessageBoxButtons.YesNo,
@@ -430,7 +430,7 @@ namespace WelsaTo
             }
             catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show(this, "Não foi possível abrir a pasta:\n" + ex.Message,
+                MessageBox.Show(this, "Não foi possível abrir a pasta:\n" + ex.Message,
                     "WelmeDor Launcher", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -475,7 +475,7 @@ namespace WelsaTo
             string exe = _manager.GetExecutablePath();
             if (!File.Exists(exe))
             {
-                System.Windows.Forms.MessageBox.Show(this,
+                MessageBox.Show(this,
                     "Executável " + _manager.Profile.ExeRelPath + " não encontrado. Clique em Verificar para baixar o cliente.",
                     "WelmeDor Launcher", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -497,7 +497,7 @@ namespace WelsaTo
             }
             catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show(this, "Não foi possível abrir o " + _manager.Profile.Label + ":\n" + ex.Message,
+                MessageBox.Show(this, "Não foi possível abrir o " + _manager.Profile.Label + ":\n" + ex.Message,
                     "WelmeDor Launcher", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }

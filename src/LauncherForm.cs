@@ -784,7 +784,7 @@ namespace WelsaTo
             return fallback;
         }
 
-        private static string GetStr(System.Collections.Generic.Dictionary<string, object> dict, string key, string defVal)
+        private static string GetStr(Dictionary<string, object> dict, string key, string defVal)
         {
             object o;
             if (dict != null && dict.TryGetValue(key, out o) && o != null)
@@ -794,7 +794,7 @@ namespace WelsaTo
             return defVal;
         }
 
-        private static bool GetBool(System.Collections.Generic.Dictionary<string, object> dict, string key, bool defVal)
+        private static bool GetBool(Dictionary<string, object> dict, string key, bool defVal)
         {
             object o;
             if (dict != null && dict.TryGetValue(key, out o) && o != null)
@@ -807,13 +807,13 @@ namespace WelsaTo
             return defVal;
         }
 
-        private static string[] GetStrArray(System.Collections.Generic.Dictionary<string, object> dict, string key)
+        private static string[] GetStrArray(Dictionary<string, object> dict, string key)
         {
             object o;
             if (dict == null || !dict.TryGetValue(key, out o) || o == null) return new string[0];
             System.Collections.IEnumerable enumerable = o as System.Collections.IEnumerable;
             if (enumerable == null || o is string) return new string[0];
-            var list = new System.Collections.Generic.List<string>();
+            var list = new List<string>();
             foreach (object item in enumerable)
             {
                 if (item != null)
@@ -867,7 +867,7 @@ namespace WelsaTo
         {
             System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
             object root = serializer.DeserializeObject(jsonRaw);
-            var dictRoot = root as System.Collections.Generic.Dictionary<string, object>;
+            var dictRoot = root as Dictionary<string, object>;
             if (dictRoot == null) return;
 
             bool cdEnabled = _countdownEnabled;
@@ -876,9 +876,9 @@ namespace WelsaTo
             string cdLive = _countdownLiveText;
 
             object cdObj;
-            if (dictRoot.TryGetValue("countdown", out cdObj) && cdObj is System.Collections.Generic.Dictionary<string, object>)
+            if (dictRoot.TryGetValue("countdown", out cdObj) && cdObj is Dictionary<string, object>)
             {
-                var cd = (System.Collections.Generic.Dictionary<string, object>)cdObj;
+                var cd = (Dictionary<string, object>)cdObj;
                 cdEnabled = GetBool(cd, "enabled", true);
                 cdTitle = GetStr(cd, "title", cdTitle);
                 cdLive = GetStr(cd, "liveText", cdLive);
@@ -900,9 +900,9 @@ namespace WelsaTo
             RushPrizeItem[] rPrizes = _rushPrizes;
 
             object rObj;
-            if (dictRoot.TryGetValue("rushCard", out rObj) && rObj is System.Collections.Generic.Dictionary<string, object>)
+            if (dictRoot.TryGetValue("rushCard", out rObj) && rObj is Dictionary<string, object>)
             {
-                var r = (System.Collections.Generic.Dictionary<string, object>)rObj;
+                var r = (Dictionary<string, object>)rObj;
                 rEnabled = GetBool(r, "enabled", true);
                 rTitle = GetStr(r, "title", rTitle);
                 rSub = GetStr(r, "subtitle", rSub);
@@ -914,10 +914,10 @@ namespace WelsaTo
                 object pz;
                 if (r.TryGetValue("prizes", out pz) && pz is System.Collections.IEnumerable && !(pz is string))
                 {
-                    var plist = new System.Collections.Generic.List<RushPrizeItem>();
+                    var plist = new List<RushPrizeItem>();
                     foreach (object po in (System.Collections.IEnumerable)pz)
                     {
-                        var d = po as System.Collections.Generic.Dictionary<string, object>;
+                        var d = po as Dictionary<string, object>;
                         if (d != null)
                         {
                             plist.Add(new RushPrizeItem
@@ -933,13 +933,13 @@ namespace WelsaTo
                 }
             }
 
-            var parsedPacks = new System.Collections.Generic.List<PackPromo>();
+            var parsedPacks = new List<PackPromo>();
             object packsObj;
             if (dictRoot.TryGetValue("packs", out packsObj) && packsObj is System.Collections.IEnumerable && !(packsObj is string))
             {
                 foreach (object pobj in (System.Collections.IEnumerable)packsObj)
                 {
-                    var pd = pobj as System.Collections.Generic.Dictionary<string, object>;
+                    var pd = pobj as Dictionary<string, object>;
                     if (pd != null && GetBool(pd, "enabled", true))
                     {
                         string pt = GetStr(pd, "title", "").Trim();

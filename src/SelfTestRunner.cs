@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
-using WelsaTo;
 
 // Runtime network self-test for WelmeDor Global OTClient Launcher.
 // Does NOT replace the game client. Runs isolated via:  --self-test <dir>
@@ -218,7 +217,7 @@ namespace WelsaTo
                 foreach (KeyValuePair<string, string> kv in entries)
                 {
                     ZipArchiveEntry e = za.CreateEntry(kv.Key);
-                    using (System.IO.Stream s = e.Open())
+                    using (Stream s = e.Open())
                     {
                         byte[] b = Encoding.UTF8.GetBytes(kv.Value);
                         s.Write(b, 0, b.Length);
