@@ -340,8 +340,8 @@ namespace WelsaTo
                         SetProgress(0, "Espaço em disco insuficiente",
                             string.Format("Livre: {0} • Necessário: {1} em {2}.",
                                 LauncherUtils.FormatBytes(free), LauncherUtils.FormatBytes(requiredBytes), root));
-                        bool c = mgr.IsClientInstalled();
-                        SetControls(false, c, c ? "JOGAR" : "TENTAR NOVAMENTE");
+                        bool installed = mgr.IsClientInstalled();
+                        SetControls(false, installed, installed ? "JOGAR" : "TENTAR NOVAMENTE");
                     });
                     return;
                 }

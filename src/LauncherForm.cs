@@ -619,11 +619,11 @@ namespace WelsaTo
                     Rectangle badgeRect = new Rectangle(rowRect.X + 5, rowRect.Y + 6, 30, 22);
                     using (SolidBrush badgeBg = new SolidBrush(Color.FromArgb(55, items[i].Color)))
                     using (SolidBrush badgeText = new SolidBrush(items[i].Color))
-                    using (SolidBrush white2 = new SolidBrush(Color.FromArgb(226, 232, 240)))
+                    using (SolidBrush titleBrush = new SolidBrush(Color.FromArgb(226, 232, 240)))
                     {
                         g.FillRectangle(badgeBg, badgeRect);
                         g.DrawString(items[i].Badge ?? "", bf, badgeText, badgeRect, csf);
-                        g.DrawString(items[i].Title ?? "", tf, white2, new Rectangle(badgeRect.Right + 6, rowRect.Y + 2, rowRect.Width - 44, 15), prizeSf);
+                        g.DrawString(items[i].Title ?? "", tf, titleBrush, new Rectangle(badgeRect.Right + 6, rowRect.Y + 2, rowRect.Width - 44, 15), prizeSf);
                         g.DrawString(items[i].Prize ?? "", pf, badgeText, new Rectangle(badgeRect.Right + 6, rowRect.Y + 16, rowRect.Width - 44, 16), prizeSf);
                     }
                 }
