@@ -30,8 +30,7 @@ namespace WelsaTo
                 {
                     // kernel32 is missing under Mono, where the console is already attached.
                     try { AttachConsole(-1); } catch { }
-                    string dir = args[i + 1];
-                    return SelfTestRunner.Run(dir);
+                    return SelfTestRunner.Run(args[i + 1]);
                 }
                 if (string.Equals(args[i], "--render-preview", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
                 {
@@ -51,13 +50,13 @@ namespace WelsaTo
 
             // Registered only on the normal UI path. Exceptions on the UI thread are logged and
             // shown, and the app keeps running.
-            Application.ThreadException += new ThreadExceptionEventHandler(delegate (object s, ThreadExceptionEventArgs e)
+            Application.ThreadException += delegate (object s, ThreadExceptionEventArgs e)
             {
                 LauncherUtils.AppendLog("UI ThreadException: " + e.Exception);
                 MessageBox.Show("Ocorreu um erro inesperado no Launcher:\n" + e.Exception.Message +
                     "\n\nDetalhes salvos em: " + Path.Combine(LauncherUtils.GetDefaultBaseDir(), "launcher.log"),
                     "WelmeDor Launcher", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            });
+            };
 
             try
             {
